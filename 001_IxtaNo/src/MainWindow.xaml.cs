@@ -8,14 +8,14 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
-using IxtaNo.Core.Config;
-using IxtaNo.Core.Install;
-using IxtaNo.Core.Launch;
-using IxtaNo.Core.Logging;
-using IxtaNo.Core.Manifest;
-using IxtaNo.Core.Sources;
-using IxtaNo.Core.Uo;
-using IxtaNo.Core.Update;
+using LanraLin.Launcher.Core.Config;
+using LanraLin.Launcher.Core.Install;
+using LanraLin.Launcher.Core.Launch;
+using LanraLin.Launcher.Core.Logging;
+using LanraLin.Launcher.Core.Manifest;
+using LanraLin.Launcher.Core.Sources;
+using LanraLin.Launcher.Core.Uo;
+using LanraLin.Launcher.Core.Update;
 
 namespace IxtaNo;
 

@@ -176,7 +176,7 @@ public sealed class AssetPatchApplier
     public static async Task ReconstructAsync(AssetOutput output, string basePath, string dataPath,
         string outPath, CancellationToken cancellationToken)
     {
-        if (await FileHasher.CheckAsync(dataPath, output.DataSize, output.DataSha256, cancellationToken) != FileVerdict.Ok)
+        if (await FileHasher.CheckAsync(dataPath, output.DataSize, output.DataSha256, cancellationToken) != FileCheck.Ok)
             throw new InvalidDataException($"The patch data {output.Data} is corrupted. Use Verify / Repair.");
 
         Directory.CreateDirectory(Path.GetDirectoryName(outPath)!);
@@ -210,7 +210,7 @@ public sealed class AssetPatchApplier
             await target.FlushAsync(cancellationToken);
         }
 
-        if (await FileHasher.CheckAsync(temp, output.Result.Size, output.Result.Sha256, cancellationToken) != FileVerdict.Ok)
+        if (await FileHasher.CheckAsync(temp, output.Result.Size, output.Result.Sha256, cancellationToken) != FileCheck.Ok)
         {
             File.Delete(temp);
             throw new InvalidDataException($"The rebuilt file {output.Name} does not match the expected SHA-256.");

@@ -86,7 +86,7 @@ public sealed class GameLauncher
         {
             var f = manifest.FindFile(rel)!;
             if (await FileHasher.CheckAsync(SafePath.Resolve(versionDir, rel), f.Size, f.Sha256, cancellationToken)
-                != IntegrityStatus.Ok)
+                != FileCheck.Ok)
                 throw new InvalidOperationException("The LanraLin official client component is missing or damaged. Use Repair.");
         }
 

@@ -133,7 +133,7 @@ public sealed class LauncherSelfUpdater
             // The full hash check also catches a body shorter than announced, which the loop above
             // lets through.
             var check = await FileHasher.CheckAsync(target, release.Size, release.Sha256, cancellationToken);
-            if (check != FileCheck.Valid)
+            if (check != FileCheck.Ok)
                 throw new InvalidDataException($"The downloaded launcher failed verification ({check}).");
 
             return target;
