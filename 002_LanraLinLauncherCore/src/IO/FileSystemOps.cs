@@ -54,7 +54,8 @@ public static class FileSystemOps
     private static extern int link(string oldpath, string newpath);
 
     /// <summary>True for a junction or symbolic link at <paramref name="path"/>, to a file or a folder.</summary>
-    public static bool IsReparsePoint(string path) => new FileInfo(path).LinkTarget is not null;
+    public static bool IsReparsePoint(string path)
+        => (Directory.Exists(path) ? new DirectoryInfo(path) : (FileSystemInfo)new FileInfo(path)).LinkTarget is not null;
 
     public static string? GetLinkTarget(string path)
     {
