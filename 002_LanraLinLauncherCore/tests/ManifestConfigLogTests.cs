@@ -1,5 +1,4 @@
 using LanraLin.Launcher.Core.Config;
-using LanraLin.Launcher.Core.Install;
 using LanraLin.Launcher.Core.Launch;
 using LanraLin.Launcher.Core.Logging;
 using LanraLin.Launcher.Core.Manifest;

@@ -26,10 +26,10 @@ internal sealed class Sandbox : IDisposable
     public InstallEngine Engine { get; }
     public string Uo { get; }
 
-    public Sandbox(string launcherVersion = "1.0.0")
+    public Sandbox()
     {
         Layout = new InstallLayout(Path.Combine(Dir, "root"));
-        Engine = new InstallEngine(Layout, Log, launcherVersion);
+        Engine = new InstallEngine(Layout, Log, "1.0.0");
         Uo = Directory.CreateDirectory(Path.Combine(Dir, "uo")).FullName;
         File.WriteAllText(Path.Combine(Uo, "tiledata.mul"), "tiles");
     }
@@ -80,8 +80,8 @@ internal sealed class Sandbox : IDisposable
         return dir;
     }
 
-    public async Task<OperationResult> InstallAsync(string version, Action<PackageManifest>? edit = null)
-        => await Engine.InstallAsync(new LocalDirectorySource(Package(version, edit)), new OperationOptions());
+    public async Task<OperationResult> InstallAsync(string version)
+        => await Engine.InstallAsync(new LocalDirectorySource(Package(version)), new OperationOptions());
 
     /// <summary>Full path of a package file in the current version.</summary>
     public string Installed(string path) => SafePath.Resolve(Layout.VersionDirectory(Engine.LoadState().CurrentVersion!), path);
