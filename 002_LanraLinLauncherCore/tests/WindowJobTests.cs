@@ -1,5 +1,6 @@
 using LanraLin.Launcher.Core.Config;
 using LanraLin.Launcher.Core.Install;
+using LanraLin.Launcher.Core.IO;
 using LanraLin.Launcher.Core.Launch;
 using LanraLin.Launcher.Core.Sources;
 using LanraLin.Launcher.Core.Uo;
@@ -74,6 +75,7 @@ public class WindowJobTests
         Assert.Equal([Sandbox.Razor, Sandbox.Seed], result.Changed);
         Assert.True(result.Report!.IsValid);
         Assert.StartsWith("Repair completed: 2 files replaced.", result.Summary);
+        Assert.Equal(box.Layout.UserDataPath("razor/Profiles"), FileSystemOps.GetLinkTarget(box.Installed(Sandbox.Profiles)));
     }
 
     [Fact]
