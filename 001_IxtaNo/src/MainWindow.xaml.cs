@@ -269,7 +269,7 @@ public partial class MainWindow : Window
                     var remote = await _engine.LoadRemoteManifestAsync(Source());
                     shouldInstall = PackageUpdatePolicy.RequiresInstall(state.CurrentVersion, remote.PackageVersion);
                 }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or HttpRequestException)
                 {
                     // Offline players can still use the installed game; anything that can change files must prove a valid update.
                     _log.Warn($"Could not check for an update; {state.CurrentVersion} will be used: {ex.Message}");
