@@ -154,6 +154,10 @@ public sealed class InstallEngine
         }
 
         using var installLock = AcquireLock();
+        // Another launcher may have committed since the state was read, so the state is read again
+        // under the lock and the plan follows it.
+        state = LoadState();
+        plan = Plan(manifest, state);
 
         _layout.EnsureBaseDirectories();
         CleanStaleStaging();
@@ -536,6 +540,15 @@ public sealed class InstallEngine
         }
 
         using var installLock = AcquireLock();
+        // Another launcher may have changed the versions since the candidate was verified; then this
+        // rollback no longer applies.
+        var locked = LoadState();
+        if (locked.CurrentVersion != state.CurrentVersion || locked.PreviousVersion != state.PreviousVersion)
+        {
+            throw new InvalidOperationException("Another launcher operation changed the installed versions.");
+        }
+
+        state = locked;
 
         var mode = ResolveUserDataMode(state);
 
