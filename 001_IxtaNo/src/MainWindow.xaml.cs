@@ -144,7 +144,7 @@ public partial class MainWindow : Window
         // revision "abcdef0123" shows "1.2.0 · abcdef0". A revision shorter than 7 characters is
         // omitted.
         string Comp(string id) => manifest?.Components.TryGetValue(id, out var c) == true
-            ? c.Version + (c.Revision is { Length: >= 7 } r ? " · " + c.Revision[..7] : "")
+            ? c.Version + (c.Revision is { Length: >= 7 } r ? " · " + r[..7] : "")
             : "—";
     }
 
@@ -307,7 +307,7 @@ public partial class MainWindow : Window
             }
             else await _engine.VerifyAsync(progress: CreateProgress());
             // Returns null so the refreshed status stays on screen instead of a summary.
-            return (string?)null;
+            return null;
         });
     }
 

@@ -200,7 +200,7 @@ public sealed class AssetPatchApplier
                 {
                     await data.ReadExactlyAsync(record, cancellationToken);
                     var number = BitConverter.ToUInt32(record, 0);
-                    var at = (long)number * output.RecordSize;
+                    var at = number * output.RecordSize;
                     if (at + output.RecordSize > target.Length)
                         throw new InvalidDataException($"Record out of range in {output.Name}: {number}");
                     target.Seek(at, SeekOrigin.Begin);

@@ -1,9 +1,6 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using LanraLin.Launcher.Core.IO;
 using LanraLin.Launcher.Core.Manifest;
-using LanraLin.Launcher.Core.Install;
-using LanraLin.Launcher.Core.Logging;
 
 namespace LanraLin.Launcher.Core.Assets;
 

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Text;
 using LanraLin.Launcher.Core.IO;
 using LanraLin.Launcher.Core.Logging;

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Security.Cryptography;
 using System.Text.Json;
 using LanraLin.Launcher.Core.IO;
 using LanraLin.Launcher.Core.Logging;
