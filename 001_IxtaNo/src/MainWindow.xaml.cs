@@ -30,8 +30,8 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        var assemblyName = typeof(MainWindow).Assembly.GetName().Version!;
-        _launcherVersion = $"{assemblyName.Major}.{assemblyName.Minor}.{assemblyName.Build}";
+        var version = typeof(MainWindow).Assembly.GetName().Version!;
+        _launcherVersion = $"{version.Major}.{version.Minor}.{version.Build}";
         _layout = new InstallLayout(Environment.GetEnvironmentVariable("LANRALIN_ROOT") ?? InstallLayout.DefaultRoot);
         _layout.EnsureBaseDirectories();
         _log = new FileLauncherLog(_layout.Logs);
@@ -225,10 +225,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Despite its name, this method also saves the config, so the typed UO path persists even if
-    /// the operation that follows fails.
+    /// Saves the config with the typed UO path, so the path persists even if the operation that
+    /// follows fails.
     /// </summary>
-    LauncherConfig ReadConfig()
+    LauncherConfig SaveConfig()
     {
         var config = new LauncherConfig
         {
@@ -257,7 +257,7 @@ public partial class MainWindow : Window
     {
         await RunBusy(async () =>
         {
-            var config = ReadConfig();
+            var config = SaveConfig();
             var state = _engine.LoadState();
             // A first install always proceeds; the remote check only decides whether an existing
             // install needs an update.
@@ -315,7 +315,7 @@ public partial class MainWindow : Window
     {
         await RunBusy(async () =>
         {
-            ReadConfig();
+            SaveConfig();
             var result = await _engine.RepairAsync(Source(), new OperationOptions(), CreateProgress());
             return result.Summary;
         });
@@ -370,7 +370,7 @@ public partial class MainWindow : Window
     void SetBusy(bool busy)
     {
         // The path box and Browse button are locked too, because the operations read the UO path
-        // through ReadConfig.
+        // through SaveConfig.
         foreach (var b in new UIElement[] { PlayButton, VerifyButton, RepairButton, ChooseUoButton, UoPathBox })
             b.IsEnabled = !busy;
         Cursor = busy ? Cursors.Wait : null;

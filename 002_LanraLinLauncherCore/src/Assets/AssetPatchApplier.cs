@@ -53,12 +53,12 @@ public sealed class AssetPatchApplier
 
             foreach (var group in definition.Groups)
             {
-                var baseTuple = await CheckBasesAsync(definition.Id, group, uoDirectory, state, cancellationToken);
-                stateChanged |= baseTuple.Changed;
-                if (!baseTuple.Ok)
+                var baseCheck = await CheckBasesAsync(definition.Id, group, uoDirectory, state, cancellationToken);
+                stateChanged |= baseCheck.Changed;
+                if (!baseCheck.Ok)
                 {
-                    result.Groups.Add(new AssetGroupStatus(definition.Id, group, baseTuple.State, baseTuple.Detail));
-                    var msg = $"Assets '{group.Id}' unavailable: {baseTuple.Detail}";
+                    result.Groups.Add(new AssetGroupStatus(definition.Id, group, baseCheck.State, baseCheck.Detail));
+                    var msg = $"Assets '{group.Id}' unavailable: {baseCheck.Detail}";
                     if (group.Required) _log.Error(msg);
                     else _log.Warn($"{msg} (optional, skipped)");
                     continue;

@@ -51,25 +51,25 @@ public sealed class AssetPatchDefinition
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var group in Groups)
         {
-            foreach (var out_ in group.Outputs)
+            foreach (var output in group.Outputs)
             {
-                ValidateFileName(out_.Name);
-                ValidateFileName(out_.Base.File);
+                ValidateFileName(output.Name);
+                ValidateFileName(output.Base.File);
                 // The data path is normalized here so that later lookups resolve the same relative
                 // path.
-                out_.Data = SafePath.NormalizeRelative(out_.Data);
-                if (!names.Add(out_.Name))
-                    throw new InvalidDataException($"Duplicate output in patch: {out_.Name}");
-                if (!FileHasher.IsValidSha256(out_.Base.Sha256) || !FileHasher.IsValidSha256(out_.Result.Sha256)
-                    || !FileHasher.IsValidSha256(out_.DataSha256))
-                    throw new InvalidDataException($"Invalid SHA-256 in {out_.Name}");
+                output.Data = SafePath.NormalizeRelative(output.Data);
+                if (!names.Add(output.Name))
+                    throw new InvalidDataException($"Duplicate output in patch: {output.Name}");
+                if (!FileHasher.IsValidSha256(output.Base.Sha256) || !FileHasher.IsValidSha256(output.Result.Sha256)
+                    || !FileHasher.IsValidSha256(output.DataSha256))
+                    throw new InvalidDataException($"Invalid SHA-256 in {output.Name}");
                 // Append ignores RecordSize; Records needs a positive size because each delta
                 // entry is a 4-byte index plus RecordSize bytes.
-                if (out_.Operation == AssetOperation.Records && out_.RecordSize <= 0)
-                    throw new InvalidDataException($"Invalid record size in {out_.Name}");
+                if (output.Operation == AssetOperation.Records && output.RecordSize <= 0)
+                    throw new InvalidDataException($"Invalid record size in {output.Name}");
             }
-            foreach (var del in group.Disable)
-                ValidateFileName(del);
+            foreach (var name in group.Disable)
+                ValidateFileName(name);
         }
     }
 
