@@ -80,7 +80,7 @@ public partial class MainWindow : Window
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
             var updater = new LauncherSelfUpdater(http, _log);
-            var url = new Uri(_config.LauncherUpdateUrl ?? "https://downloads.example/launcher/launcher.json");
+            var url = new Uri(_config.LauncherUpdateUrl ?? LauncherSelfUpdater.DefaultReleaseUrl);
             var release = await updater.CheckAsync(url, _launcherVersion);
             // A null release means no newer version, so the finally block re-enables the window
             // and the player continues normally.

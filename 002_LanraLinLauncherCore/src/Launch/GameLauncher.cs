@@ -101,8 +101,8 @@ public sealed class GameLauncher
                 string.Join("; ", assetResult.Groups.Where(g => g.Group.Required && !g.Usable).Select(g => g.Detail)));
 
         // The profile name goes into the file name, so each profile keeps its own settings file.
-        var settingsPath = layout.UserDataPath("classicuo/settings-" + config.ProfileName + ".json");
-        var profilesPath = layout.UserDataPath("classicuo/Profiles");
+        var settingsPath = layout.UserDataPath(SettingsFolder + "/settings-" + config.ProfileName + ".json");
+        var profilesPath = layout.UserDataPath(SettingsFolder + "/Profiles");
 
         // The settings path is relative to the client folder; the plugin
         // paths are relative to its Data/Plugins folder.
