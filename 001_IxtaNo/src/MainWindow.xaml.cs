@@ -87,8 +87,8 @@ public partial class MainWindow : Window
             if (release == null) return;
             StatusText.Text = $"Updating the launcher to {release.Version}…";
             var progress = new Progress<double>(p => Progress.Value = p);
-            // The download goes into the executable's own directory, likely so the swap that
-            // follows stays within one directory.
+            // The download goes into the executable's own directory, so the swap that follows
+            // stays within one directory.
             var newExecutable = await updater.DownloadAsync(release, url, Path.GetDirectoryName(executable)!, progress);
             LauncherSelfUpdater.Swap(executable, newExecutable);
             _log.Info($"Launcher replaced by {release.Version}; restarting.");

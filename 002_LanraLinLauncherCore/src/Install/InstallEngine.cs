@@ -307,7 +307,6 @@ public sealed class InstallEngine
 
                 case FileAction.CarrySeed:
                 {
-                    // Seed files are edited by the player, so they are copied rather than linked.
                     var local = SafePath.Resolve(currentDir!, file.Path);
                     // Copied rather than linked, so edits to the carried seed file stay out of the
                     // previous version's copy; it is not hash-checked because players are expected
