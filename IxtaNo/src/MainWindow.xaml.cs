@@ -166,7 +166,7 @@ public partial class MainWindow : Window
             }
             var state = _engine.LoadState();
             var managedValidation = UoInstallationValidator.Resolve(
-                manifest, _layout.VersionDirectory(state.CurrentVersion!), null, _layout.Root).Item2;
+                manifest, _layout.VersionDirectory(state.CurrentVersion!), null, _layout.Root).Validation;
             UoStatusText.Text = managedValidation.IsValid
                 ? "Installed. No Ultima Online installation is needed."
                 : managedValidation.Describe();
